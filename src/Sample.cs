@@ -1,0 +1,3 @@
+namespace SqlPerfMonitor.Core;
+
+public sealed record Sample(long t, Values v);
