@@ -54,7 +54,7 @@ public static class Monitor
         // Share of SQL I/O in the whole host I/O - plausible only while there is real disk traffic;
         // meaningless in idle, when disk rates are ~0 and the share would read misleadingly high.
         var ioTotal = values.N("host_disk_read_mbs") is { } r && values.N("host_disk_write_mbs") is { } w ? r + w : (double?)null;
-        var sqlIo = values.N("sql_reads_mbs") is { } sr && values.N("sql_writes_mbs") is { } sw ? sr + sw : (double?)null;
+        var sqlIo = values.N("sql_read_mbs") is { } sr && values.N("sql_write_mbs") is { } sw ? sr + sw : (double?)null;
         values["sql_io_share_pct"] = ioTotal is > 0.5 && sqlIo is { } ? Math.Min(100, 100 * sqlIo.Value / ioTotal.Value) : null;
 
         var sample = new Sample(started, values);
