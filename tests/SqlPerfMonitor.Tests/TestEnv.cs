@@ -37,13 +37,15 @@ public static class TestEnv
             ["sql"] = new JsonObject
             {
                 ["server"] = "127.0.0.1", ["port"] = StandIn.Port, ["authentication"] = "sql", ["user"] = "perfmon",
-                ["password"] = "perfmon-pass", ["database"] = "master", ["encrypt"] = false,
+                ["password"] = "", ["database"] = "master", ["encrypt"] = false,
             },
             ["host"] = new JsonObject { ["mode"] = "off" },
             ["sampling"] = new JsonObject { ["intervalSeconds"] = 2, ["historyMinutes"] = 10, ["assessmentWindowMinutes"] = 5 },
             ["xe"] = new JsonObject { ["filePath"] = "", ["importDatabase"] = "PerfMonXe" },
         }.ToJsonString());
         Environment.SetEnvironmentVariable("SQLPERF_CONFIG", config);
+        // The login's password reaches the program only as the SQL_PASSWORD override.
+        Environment.SetEnvironmentVariable("SQL_PASSWORD", "perfmon-pass");
     }
 
     /// <summary>A request through Api.Handle, as the start hands it on; the answer's JSON parsed.</summary>
