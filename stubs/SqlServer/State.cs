@@ -26,13 +26,11 @@ public sealed class ServerState
     /// <summary>Seconds since the state was loaded.</summary>
     public double Elapsed => _clock.Elapsed.TotalSeconds;
 
-    /// <summary>o[key] advanced by o["rate"] (or o[key + "Rate"]) per second since load; as given without a rate.</summary>
-    public double Now(JsonNode o, string key = "value")
-    {
-        var rate = (double?)(o["rate"] ?? o[key + "Rate"]) ?? 0;
-        if (key != "value" && o[key + "Rate"] == null) rate = 0;
-        return ((double?)o[key] ?? 0) + rate * Elapsed;
-    }
+    /// <summary>A cumulative figure: value plus rate (per second) times the seconds since load; a missing rate keeps it as given.</summary>
+    public double Grow(JsonNode? value, JsonNode? rate) => ((double?)value ?? 0) + ((double?)rate ?? 0) * Elapsed;
+
+    /// <summary>a[i], or null past its end (the optional rate columns).</summary>
+    public static JsonNode? At(JsonArray a, int i) => i < a.Count ? a[i] : null;
 
     /// <summary>Root[key] as an array (empty when missing).</summary>
     public JsonArray Arr(string key) => Root[key] as JsonArray ?? new JsonArray();

@@ -29,7 +29,7 @@ sealed class Tds(Stream io, ServerState st)
             if ((status & 0x18) != 0) w.Write(new byte[] { 0xE3, 3, 0, 18, 0, 0 });
             if (type == 0x06) Done(w, 0xFD, 0x20, 0); // attention: acknowledge, nothing runs long here
             else if (type == 0x01) Batch(w, Encoding.Unicode.GetString(d, Skip(d), d.Length - Skip(d)), new Dictionary<string, object?>(), false);
-            else if (type == 0x03) Rpc(d, w);
+            else if (type == 0x03) try { Rpc(d, w); } catch (SqlError e) { Error(w, e); Done(w, 0xFE, 2, 0); }
             else Done(w, 0xFD, 0, 0);
             await Send(0x04, w);
         }
@@ -301,6 +301,14 @@ sealed class Tds(Stream io, ServerState st)
                 }
                 if (b == null || type is 0xA5 or 0xAD) return b;
                 return type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
+            }
+            case 0x63 or 0x23: // ntext, text (a long @stmt): max length, collation, then LONGLEN + bytes
+            {
+                pos += 9;
+                int len = BitConverter.ToInt32(d, pos); pos += 4;
+                if (len < 0) return null;
+                pos += len;
+                return type == 0x63 ? Encoding.Unicode.GetString(d, pos - len, len) : Encoding.Latin1.GetString(d, pos - len, len);
             }
             default: throw new SqlError(8000, $"Stand-in does not read parameters of TDS type 0x{type:X2}.");
         }
