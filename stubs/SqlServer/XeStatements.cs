@@ -1,27 +1,26 @@
 // A plain stand-in for SQL Server, written from the project's own statements and the public MS-TDS spec.
-// It answers what src/Xe.cs sends (server folders, event sessions, sp_configure, SQL traces, the XE import
-// objects of scripts/xe_import_to_table.sql and the call of their procedure) from and into the state.
+// It answers what src/Xe.cs sends (folders, event sessions, sp_configure, SQL traces, the batches of
+// scripts/xe_import_to_table.sql and the call of its procedure) from and into the state.
 // Server paths: X:\a\b is <root>/X/a/b and \\srv\share\a is <root>/UNC/srv/share/a, where <root> is the
 // state's "folderRoot" (relative to the state file; a temp folder when absent). The LOG folder of
 // "errorLogFileName" is made when the root is first used. Relative event file names lie in the LOG folder.
-// Event files: .xel is SQL Server's binary format, so the stand-in reads its own plain one: UTF-8, one event
-// a line, a JSON object with dbo.vXE_Trace's columns (event_time_utc in ISO 8601), e.g.
-//   {"event_time_utc":"2025-05-01T10:00:00Z","event_name":"rpc_completed","database_name":"SalesDb",
-//    "client_app_name":"app","username":"u","duration_ms":1200,"cpu_time_ms":1100,"logical_reads":5000,
-//    "physical_reads":0,"writes":0,"row_count":10,"result":"OK","statement":"EXEC dbo.p"}
-// An event is known by its file name and line number (its offset), so none is imported twice.
+// Event files: .xel is SQL Server's binary format, so the stand-in reads its own plain one: one event a line,
+// a JSON object with dbo.vXE_Trace's columns, e.g. {"event_time_utc":"2025-05-01T10:00:00Z",
+// "event_name":"rpc_completed","cpu_time_ms":1500,"statement":"EXEC dbo.p"}. An event is known by its
+// file name and line number (its offset), so none is imported twice.
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using P = System.Collections.Generic.IReadOnlyDictionary<string, object?>;
 
 namespace SqlServerStandIn;
 
 /// <summary>The statements src/Xe.cs sends.</summary>
 public static class XeStatements
 {
-    delegate List<ResultSet> Run(ServerState st, Session s, IReadOnlyDictionary<string, object?> p);
+    delegate List<ResultSet> Run(ServerState st, Session s, P p);
 
     // Xe.cs's fixed statements, matched after whitespace normalisation.
     static readonly Dictionary<string, Run> Fixed = new Dictionary<string, Run>
@@ -77,7 +76,7 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
     const string Name = @"(\[(?:[^\]]|\]\])+\]|\w+)";
 
     /// <summary>The result sets, or null when the statement is not an XE one.</summary>
-    public static List<ResultSet>? Handle(ServerState st, Session s, string sql, IReadOnlyDictionary<string, object?> p)
+    public static List<ResultSet>? Handle(ServerState st, Session s, string sql, P p)
     {
         var n = Engine.Norm(sql);
         lock (st.Gate)
@@ -91,18 +90,13 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
             if ((m = R(n, $@"^ALTER EVENT SESSION {Name} ON SERVER STATE = (START|STOP);?$")).Success)
                 return Alter(st, Unq(m.Groups[1].Value), m.Groups[2].Value.Equals("START", StringComparison.OrdinalIgnoreCase));
             if ((m = R(n, $@"^DROP EVENT SESSION {Name} ON SERVER;?$")).Success)
-            {
-                var x = Ses(st, Unq(m.Groups[1].Value)) ?? throw NoSession("drop", Unq(m.Groups[1].Value));
-                Sessions(st).Remove(x);
-                return new();
-            }
+                return Sessions(st).Remove(Ses(st, Unq(m.Groups[1].Value)) ?? throw NoSession("drop", Unq(m.Groups[1].Value))) ? new() : null;
             if ((m = R(n, @"^EXEC sys\.sp_trace_setstatus @traceid = (@\w+|\d+), @status = (@\w+|\d+);?$")).Success)
             {
                 // An unknown id only gives return code 9 on SQL Server, no error.
-                var t = Traces(st).FirstOrDefault(t => D(t!["id"]) == Num(m.Groups[1].Value, p));
-                var status = Num(m.Groups[2].Value, p);
-                if (t != null && status == 2) Traces(st).Remove(t);
-                else if (t != null) t["status"] = (long)status;
+                var (t, status) = (Traces(st).FirstOrDefault(t => D(t!["id"]) == Num(m.Groups[1].Value, p)), (long)Num(m.Groups[2].Value, p));
+                if (status == 2) Traces(st).Remove(t);
+                else if (t != null) t["status"] = status;
                 return new();
             }
             // The import script's batches, by kind (leading comments aside).
@@ -143,7 +137,7 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
     /// <summary>A relative event file name lies in the LOG folder.</summary>
     static string Full(ServerState st, string file) => file.Contains('\\') ? file : LogDir(st) + "\\" + file;
 
-    static List<ResultSet> Folder(ServerState st, Session s, IReadOnlyDictionary<string, object?> p)
+    static List<ResultSet> Folder(ServerState st, Session s, P p)
     {
         var path = Str(p, "configured");
         if (path.TrimEnd(' ') == "") path = LogDir(st);
@@ -152,13 +146,13 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
             .Add(path, File.Exists(d), Directory.Exists(d), d != "" && Directory.Exists(Path.GetDirectoryName(d))));
     }
 
-    static List<ResultSet> CreateSubdir(ServerState st, Session s, IReadOnlyDictionary<string, object?> p)
+    static List<ResultSet> CreateSubdir(ServerState st, Session s, P p)
     {
         Directory.CreateDirectory(MapPath(st, Str(p, "p")) ?? throw new SqlError(22048, "xp_create_subdir() returned error 161, 'The specified path is invalid.'"));
         return new();
     }
 
-    static List<ResultSet> ListSessions(ServerState st, Session s, IReadOnlyDictionary<string, object?> p)
+    static List<ResultSet> ListSessions(ServerState st, Session s, P p)
     {
         var rs = new ResultSet("name:s", "startup_state:i", "running:i", "events:s", "file_name:s", "targets:s");
         foreach (var x in Sessions(st).OrderBy(x => x!["name"]!.ToString(), StringComparer.OrdinalIgnoreCase))
@@ -199,7 +193,7 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
         new(15151, $"Cannot {verb} the event session '{name}', because it does not exist or you do not have permission.");
 
     /// <summary>sp_configure and RECONFIGURE statements (SetBlockedProcessThreshold's batch); null for anything else.</summary>
-    static List<ResultSet>? Configure(ServerState st, string n, IReadOnlyDictionary<string, object?> p)
+    static List<ResultSet>? Configure(ServerState st, string n, P p)
     {
         var ms = n.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(x => R(x, @"^(?:EXEC (?:sys\.)?sp_configure N?'([^']+)', (@\w+|-?\d+)|RECONFIGURE(?: WITH OVERRIDE)?)$")).ToList();
@@ -228,23 +222,18 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
         return new();
     }
 
-    static string ObjName(string name)
-    {
-        name = name.Replace("[", "").Replace("]", "");
-        return name.Contains('.') ? name : "dbo." + name;
-    }
+    static string ObjName(string name) => name.Replace("[", "").Replace("]", "") is var n && n.Contains('.') ? n : "dbo." + n;
 
     static object? Obj(JsonObject? db, string name) => V((db?["objects"] as JsonArray)?.FirstOrDefault(o => Eq(o!["name"], name))?["id"]);
 
     /// <summary>usp_XE_ImportFile: the files matching @FilePattern; events not imported before go into the database.</summary>
-    static List<ResultSet> Import(ServerState st, Session s, IReadOnlyDictionary<string, object?> p)
+    static List<ResultSet> Import(ServerState st, Session s, P p)
     {
         var db = Db(st, Str(p, "db"));
         if (Obj(db, "dbo.usp_XE_ImportFile") == null) throw new SqlError(2812, $"Could not find stored procedure '{Quote(Str(p, "db"))}.dbo.usp_XE_ImportFile'.");
         var (name, pattern) = (Str(p, "name"), Full(st, Str(p, "pattern")));
-        var i = pattern.LastIndexOf('\\');
+        var (i, events) = (pattern.LastIndexOf('\\'), Arr(db!, "xeEvents"));
         var dir = MapPath(st, pattern[..i]) ?? "";
-        var events = Arr(db!, "xeEvents");
         var seen = events.Select(e => $"{e!["session_name"]}|{e["file_name"]}|{e["file_offset"]}").ToHashSet(StringComparer.OrdinalIgnoreCase);
         int files = 0, added = 0;
         foreach (var f in Directory.Exists(dir) ? Directory.GetFiles(dir, pattern[(i + 1)..]).Order().ToArray() : [])
@@ -264,7 +253,7 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
     }
 
     /// <summary>The session's imported events from vXE_Trace, newest first, at most 200.</summary>
-    static List<ResultSet> SessionData(ServerState st, Session s, IReadOnlyDictionary<string, object?> p)
+    static List<ResultSet> SessionData(ServerState st, Session s, P p)
     {
         var db = Db(st, Str(p, "db"));
         if (Obj(db, "dbo.vXE_Trace") == null) throw new SqlError(208, $"Invalid object name '{Quote(Str(p, "db"))}.dbo.vXE_Trace'.");
@@ -289,10 +278,10 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
     static string Quote(string name) => "[" + name.Replace("]", "]]") + "]";
     static string Unq(string name) => name.StartsWith('[') ? name[1..^1].Replace("]]", "]") : name;
     static bool Eq(JsonNode? a, string b) => string.Equals(a?.ToString(), b, StringComparison.OrdinalIgnoreCase);
-    static string Str(IReadOnlyDictionary<string, object?> p, string key) => Convert.ToString(p.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
+    static string Str(P p, string key) => Convert.ToString(p.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
 
     /// <summary>A literal number, or the value of the parameter it names (@x).</summary>
-    static double Num(string token, IReadOnlyDictionary<string, object?> p) =>
+    static double Num(string token, P p) =>
         token.StartsWith('@') ? Convert.ToDouble(p.GetValueOrDefault(token[1..])) : double.Parse(token, CultureInfo.InvariantCulture);
 
     static double D(JsonNode? n) => n == null ? 0 : double.Parse(n.ToJsonString(), CultureInfo.InvariantCulture);
