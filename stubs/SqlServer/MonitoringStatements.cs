@@ -49,7 +49,7 @@ public static class MonitoringStatements
         foreach (Match m in Regex.Matches(n, @"SELECT CAST\(value_in_use AS (\w+)\) FROM sys\.configurations WHERE name = N'([^']+)'\) AS (\w+)"))
         {
             rs.Columns.Add(new(m.Groups[3].Value, m.Groups[1].Value == "bigint" ? SqlType.BigInt : SqlType.Int));
-            row.Add((double?)st.Arr("configurations").FirstOrDefault(c => (string?)c!["name"] == m.Groups[2].Value)?["value_in_use"]);
+            row.Add(ServerState.Num(st.Arr("configurations").FirstOrDefault(c => (string?)c!["name"] == m.Groups[2].Value)?["value_in_use"]));
         }
         return rs.Add(row.ToArray());
     }

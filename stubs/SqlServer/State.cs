@@ -27,10 +27,13 @@ public sealed class ServerState
     public double Elapsed => _clock.Elapsed.TotalSeconds;
 
     /// <summary>A cumulative figure: value plus rate (per second) times the seconds since load; a missing rate keeps it as given.</summary>
-    public double Grow(JsonNode? value, JsonNode? rate) => ((double?)value ?? 0) + ((double?)rate ?? 0) * Elapsed;
+    public double Grow(JsonNode? value, JsonNode? rate) => (Num(value) ?? 0) + (Num(rate) ?? 0) * Elapsed;
 
     /// <summary>a[i], or null past its end (the optional rate columns).</summary>
     public static JsonNode? At(JsonArray a, int i) => i < a.Count ? a[i] : null;
+
+    /// <summary>A number whether parsed from the file or set in code (a cast would refuse an Int64 read as double).</summary>
+    public static double? Num(JsonNode? n) => n == null ? null : double.Parse(n.ToString(), System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Root[key] as an array (empty when missing).</summary>
     public JsonArray Arr(string key) => Root[key] as JsonArray ?? new JsonArray();

@@ -1,5 +1,6 @@
 // A plain stand-in for SQL Server, written from the project's own statements and the public MS-TDS spec.
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace SqlServerStandIn;
@@ -227,8 +228,11 @@ sealed class Tds(Stream io, ServerState st)
     }
 
     /// <summary>A JSON value from the state turned into its CLR value.</summary>
-    static object? Plain(object? v) => v is not JsonValue j ? v
-        : j.TryGetValue<string>(out var s) ? s : j.TryGetValue<bool>(out var b) ? b : j.TryGetValue<long>(out var l) ? l : j.GetValue<double>();
+    static object? Plain(object? v) => v is not JsonValue j ? v : j.GetValueKind() switch
+    {
+        JsonValueKind.String => j.ToString(), JsonValueKind.True => true, JsonValueKind.False => false,
+        JsonValueKind.Number => ServerState.Num(j), _ => null
+    };
 
     /// <summary>RPC: sp_executesql (proc id 10 or by name) with @stmt, @params and the values.</summary>
     void Rpc(byte[] d, BinaryWriter w)
