@@ -61,7 +61,7 @@ public class MonitoringTests
     public async Task SysinfoRefreshAnswersTheInstance()
     {
         var (status, json) = await TestEnv.Call("POST", "/api/sysinfo/refresh");
-        Assert.True(200 == status, json!.ToJsonString());
+        Assert.Equal(200, status);
         Assert.Equal("SQLSTANDIN01", (string?)json!["server_name"]);
         Assert.Equal(12288, (long)json["max_server_memory_mb"]!);
         Assert.Equal(16383, (long)json["physical_memory_mb"]!);
