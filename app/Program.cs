@@ -85,7 +85,7 @@ public static class Program
             finally { gate.Release(); }
         }
         Monitor.Broadcast += Send;
-        try { Send("hello", new { }); await gone.Task; }
+        try { await gone.Task; }
         finally { Monitor.Broadcast -= Send; }
     }
 }
