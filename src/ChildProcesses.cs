@@ -22,6 +22,21 @@ public static class ChildProcesses
         }
     }
 
+    /// <summary>Runs a tracked child to its end, or kills it after the timeout.</summary>
+    public static async Task<(int ExitCode, string Stdout, string Stderr, bool TimedOut)> Run(ProcessStartInfo psi, TimeSpan timeout)
+    {
+        using var p = Process.Start(psi)!;
+        Track(p);
+        // Both pipes are drained before waiting; if one fills, the child would block on write and
+        // never exit.
+        var outTask = p.StandardOutput.ReadToEndAsync();
+        var errTask = p.StandardError.ReadToEndAsync();
+        using var cts = new CancellationTokenSource(timeout);
+        try { await p.WaitForExitAsync(cts.Token); }
+        catch (OperationCanceledException) { try { p.Kill(entireProcessTree: true); } catch { } return (-1, await outTask, await errTask, true); }
+        return (p.ExitCode, await outTask, await errTask, false);
+    }
+
     static void KillAll()
     {
         lock (Children)

@@ -160,21 +160,10 @@ public static class Logman
         };
         foreach (var a in args) psi.ArgumentList.Add(a);
         if (Target(h) is string computer) { psi.ArgumentList.Add("-s"); psi.ArgumentList.Add(computer); }
-        using var p = Process.Start(psi)!;
-        ChildProcesses.Track(p);
-        // Both pipes are drained first, so a full pipe never blocks the child.
-        var outTask = p.StandardOutput.ReadToEndAsync();
-        var errTask = p.StandardError.ReadToEndAsync();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        try { await p.WaitForExitAsync(cts.Token); }
-        catch (OperationCanceledException)
-        {
-            try { p.Kill(entireProcessTree: true); } catch { }
-            throw new InvalidOperationException("logman did not answer within 30 s (process stopped)");
-        }
-        string stdout = await outTask, stderr = (await errTask).Trim();
-        if (p.ExitCode != 0)
-            throw new InvalidOperationException(stderr.Length > 0 ? stderr : stdout.Trim());
+        var (code, stdout, stderr, timedOut) = await ChildProcesses.Run(psi, TimeSpan.FromSeconds(30));
+        if (timedOut) throw new InvalidOperationException("logman did not answer within 30 s (process stopped)");
+        if (code != 0)
+            throw new InvalidOperationException(stderr.Trim() is { Length: > 0 } err ? err : stdout.Trim());
         return stdout;
     }
 }

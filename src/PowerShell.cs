@@ -33,18 +33,7 @@ public static class PowerShell
         return psi;
     }
 
-    public static async Task<(int ExitCode, string Stdout, string Stderr, bool TimedOut)> Run(
+    public static Task<(int ExitCode, string Stdout, string Stderr, bool TimedOut)> Run(
         string script, IEnumerable<string> args, IDictionary<string, string>? env, TimeSpan timeout)
-    {
-        using var p = Process.Start(StartInfo(script, args, env))!;
-        ChildProcesses.Track(p);
-        // Both pipes are drained before waiting; if one fills, the child would block on write and
-        // never exit.
-        var outTask = p.StandardOutput.ReadToEndAsync();
-        var errTask = p.StandardError.ReadToEndAsync();
-        using var cts = new CancellationTokenSource(timeout);
-        try { await p.WaitForExitAsync(cts.Token); }
-        catch (OperationCanceledException) { try { p.Kill(entireProcessTree: true); } catch { } return (-1, await outTask, await errTask, true); }
-        return (p.ExitCode, await outTask, await errTask, false);
-    }
+        => ChildProcesses.Run(StartInfo(script, args, env), timeout);
 }
