@@ -11,6 +11,12 @@ public static class Program
     public static int Main(string[] args)
     {
         int port = args.Length > 0 ? int.Parse(args[0]) : 5080;
+#if WINDOWS_DESKTOP
+        // The help routes (Api) show their About and license windows on this Application's dispatcher.
+        var ui = new Thread(() => new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown }.Run()) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+#endif
         var listener = Serve(port);
         Console.WriteLine($"Serving http://127.0.0.1:{port}/api/ (config {AppConfig.ConfigFile})");
         Monitor.Start();
