@@ -60,8 +60,8 @@ public static class HostCollector
                     lock (Gate)
                     {
                         // An error line from the script is kept over the stderr tail; a clean exit
-                        // (code 0) records nothing.
-                        if (code != 0 && _lastError == null)
+                        // (code 0), or a child that Stop already let go of, records nothing.
+                        if (code != 0 && _lastError == null && ReferenceEquals(_child, p))
                         {
                             string tail; lock (stderr) tail = stderr.ToString().Trim();
                             var msg = tail.Length > 0 ? tail : $"host sampler exited with code {code}";
@@ -138,7 +138,7 @@ public static class HostCollector
             lock (Gate) { _latest = (Clock.Now, values, rest); _lastError = null; }
             return;
         }
-        if (type == "error" || type == "fatal") _lastError = v["error"]?.ToString();
+        if (type == "error" || type == "fatal") lock (Gate) _lastError = v["error"]?.ToString();
     }
 
     public static void Stop()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -34,18 +35,19 @@ public static class Json
         }
     }
 
-    // ISO-8601 with milliseconds and a trailing Z; DateTime values are taken as UTC.
+    // ISO-8601 with milliseconds and a trailing Z, in the invariant culture whatever the machine's;
+    // DateTime values are taken as UTC.
     private sealed class DateTimeConverter : JsonConverter<DateTime>
     {
         public override DateTime Read(ref Utf8JsonReader r, Type t, JsonSerializerOptions o) => r.GetDateTime();
         public override void Write(Utf8JsonWriter w, DateTime v, JsonSerializerOptions o)
-            => w.WriteStringValue(DateTime.SpecifyKind(v, DateTimeKind.Utc).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"));
+            => w.WriteStringValue(DateTime.SpecifyKind(v, DateTimeKind.Utc).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
     }
 
     private sealed class DateTimeOffsetConverter : JsonConverter<DateTimeOffset>
     {
         public override DateTimeOffset Read(ref Utf8JsonReader r, Type t, JsonSerializerOptions o) => r.GetDateTimeOffset();
         public override void Write(Utf8JsonWriter w, DateTimeOffset v, JsonSerializerOptions o)
-            => w.WriteStringValue(v.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"));
+            => w.WriteStringValue(v.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
     }
 }

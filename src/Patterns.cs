@@ -102,7 +102,7 @@ public static class Patterns
 				S("Total Server Memory ≈ Target", Ge(w.Avg("total_vs_target_pct"), 95))),
 
 			Result("B",
-				S("PLE dropped > 50 % within the window", And(Gt(w.Max("ple"), 0), Lt(w.Min("ple"), w.Max("ple") * 0.5))),
+				S("PLE dropped > 50 % within the window", And(Gt(w.Max("ple"), 0), Lt(w.Last("ple"), w.Max("ple") * 0.5))),
 				S("Read-ahead > 50 % of page reads", Gt(w.Avg("readahead_pct"), 50)),
 				S("No free list stalls", Eq0(w.Max("free_list_stalls"))),
 				S("No memory grants pending", Eq0(w.Max("grants_pending"))),

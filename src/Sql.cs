@@ -62,9 +62,10 @@ public static class Sql
         {
             SafeAccessTokenHandle token; lock (Gate)
             {
-                // The old token is disposed while the lock is held; a call already impersonating
-                // with it can still be running.
-                if (_netToken == null || _netTokenKey != identity) { _netToken?.Dispose(); _netToken = NetOnly.Logon(c.Domain, c.User, c.Password); _netTokenKey = identity; }
+                // The old token is disposed only once the new logon succeeded, so a failed logon
+                // leaves no disposed token cached; it is disposed while the lock is held, and a call
+                // already impersonating with it can still be running.
+                if (_netToken == null || _netTokenKey != identity) { var fresh = NetOnly.Logon(c.Domain, c.User, c.Password); _netToken?.Dispose(); _netToken = fresh; _netTokenKey = identity; }
                 token = _netToken;
             }
             return await WindowsIdentity.RunImpersonatedAsync(token, action);

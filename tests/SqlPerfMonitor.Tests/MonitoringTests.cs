@@ -55,6 +55,11 @@ public class MonitoringTests
         // Without the work queue counter only one of two signals is known.
         Assert.Equal("unknown", Rate(out var signals, ("w_threadpool", 5)));
         Assert.Null(signals[1]!["value"]);
+        // B's first signal: PLE climbing within the window is no drop; falling below half its peak is.
+        bool? PleDropped(params double[] ple) => (bool?)Patterns.EvaluateAll(ple.Select((p, i) => new Sample(Clock.Now - 1000L * (ple.Length - i), new Values { ["ple"] = p })).ToList(),
+            null, null, null)["memory"]!.AsArray().First(p => (string?)p!["id"] == "B")!["signals"]![0]!["value"];
+        Assert.False(PleDropped(100, 1000));
+        Assert.True(PleDropped(1000, 100));
     }
 
     [Fact]

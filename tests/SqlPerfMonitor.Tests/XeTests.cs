@@ -85,6 +85,15 @@ public class XeTests
         static async Task<JsonNode?> Trace(int id) =>
             (await Ok("GET", "/api/sqltrace")).AsArray().FirstOrDefault(t => (int)t!["id"]! == id);
         Assert.Null(await Trace(1));
+        // Times are ISO-8601 whatever the culture: the Thai calendar would give 2568.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("th-TH");
+        try
+        {
+            Assert.Equal("2025-05-01T08:00:00.000Z", (string?)(await Trace(2))!["start_time"]);
+            Assert.Equal("\"2025-05-01T08:00:00.000Z\"", Json.Serialize(new DateTimeOffset(2025, 5, 1, 10, 0, 0, TimeSpan.FromHours(2))));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         await Ok("POST", "/api/sqltrace/2/stop");
         Assert.Equal(0, (int)(await Trace(2))!["status"]!);
         await Ok("POST", "/api/sqltrace/2/close");
