@@ -120,7 +120,7 @@ public static class Api
             JsonNode? iv = b?["intervalSeconds"];
             double n = double.NaN;
             if (iv is JsonValue jv && !jv.TryGetValue<double>(out n))
-                double.TryParse(jv.ToString(), out n);
+                double.TryParse(jv.ToString(), System.Globalization.CultureInfo.InvariantCulture, out n);
             // This rejects fractions (2.5), values out of range, and NaN, since comparisons with
             // NaN are false and the IsNaN test catches it first.
             if (double.IsNaN(n) || n != Math.Floor(n) || n < 2 || n > 3600)

@@ -379,9 +379,9 @@ FROM sys.configurations WHERE name = N'blocked process threshold (s)'");
     public static async Task<Row?> SetBlockedProcessThreshold(JsonNode? seconds)
     {
         double v = double.NaN;
-        // Accepts a JSON number or a numeric string. Anything else ("abc", true) is set back to NaN,
-        // because a failed TryParse leaves 0 in v, and so is refused below.
-        if (seconds is JsonValue jv && !jv.TryGetValue<double>(out v) && !double.TryParse(jv.ToString(), out v)) v = double.NaN;
+        // Accepts a JSON number or a numeric string (invariant culture). Anything else ("abc", true)
+        // is set back to NaN, because a failed TryParse leaves 0 in v, and so is refused below.
+        if (seconds is JsonValue jv && !jv.TryGetValue<double>(out v) && !double.TryParse(jv.ToString(), System.Globalization.CultureInfo.InvariantCulture, out v)) v = double.NaN;
         // Accepts whole numbers from 0 to 86400 only. Example: 15 passes, while 15.5 and -1 are
         // rejected.
         if (double.IsNaN(v) || v != Math.Floor(v) || v < 0 || v > 86400)

@@ -74,6 +74,11 @@ public class XeTests
         Assert.Equal(15, (int)r["running"]!);
         Assert.Equal("Value must be an integer between 0 and 86400",
             await Refused("POST", "/api/xe/blocked-process-threshold", """{"seconds":"abc"}"""));
+        // A numeric string reads the same whatever the culture: under de-DE "1.5" would be 15.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
+        try { Assert.StartsWith("Value must be", await Refused("POST", "/api/xe/blocked-process-threshold", """{"seconds":"1.5"}""")); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         r = await Ok("GET", "/api/xe/blocked-process-threshold");
         Assert.Equal(15, (int)r["configured"]!);
         Assert.Equal(15, (int)r["running"]!);
