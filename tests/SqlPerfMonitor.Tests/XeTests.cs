@@ -25,6 +25,15 @@ public class XeTests
     static async Task<JsonNode?> Session(string name) =>
         (await Ok("GET", "/api/xe/sessions")).AsArray().FirstOrDefault(s => (string)s!["name"]! == name);
 
+    /// <summary>Runs body with the given current culture, then puts the earlier one back.</summary>
+    static async Task InCulture(string name, Func<Task> body)
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new(name);
+        try { await body(); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
     /// <summary>The template's session, made anew in the LOG folder and running.</summary>
     static async Task Fresh(string name)
     {
@@ -75,10 +84,8 @@ public class XeTests
         Assert.Equal("Value must be an integer between 0 and 86400",
             await Refused("POST", "/api/xe/blocked-process-threshold", """{"seconds":"abc"}"""));
         // A numeric string reads the same whatever the culture: under de-DE "1.5" would be 15.
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
-        try { Assert.StartsWith("Value must be", await Refused("POST", "/api/xe/blocked-process-threshold", """{"seconds":"1.5"}""")); }
-        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        await InCulture("de-DE", async () =>
+            Assert.StartsWith("Value must be", await Refused("POST", "/api/xe/blocked-process-threshold", """{"seconds":"1.5"}""")));
         r = await Ok("GET", "/api/xe/blocked-process-threshold");
         Assert.Equal(15, (int)r["configured"]!);
         Assert.Equal(15, (int)r["running"]!);
@@ -91,14 +98,11 @@ public class XeTests
             (await Ok("GET", "/api/sqltrace")).AsArray().FirstOrDefault(t => (int)t!["id"]! == id);
         Assert.Null(await Trace(1));
         // Times are ISO-8601 whatever the culture: the Thai calendar would give 2568.
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new("th-TH");
-        try
+        await InCulture("th-TH", async () =>
         {
             Assert.Equal("2025-05-01T08:00:00.000Z", (string?)(await Trace(2))!["start_time"]);
             Assert.Equal("\"2025-05-01T08:00:00.000Z\"", Json.Serialize(new DateTimeOffset(2025, 5, 1, 10, 0, 0, TimeSpan.FromHours(2))));
-        }
-        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        });
         await Ok("POST", "/api/sqltrace/2/stop");
         Assert.Equal(0, (int)(await Trace(2))!["status"]!);
         await Ok("POST", "/api/sqltrace/2/close");
