@@ -284,7 +284,7 @@ EXEC sys.sp_executesql @s, N'@name sysname', @name = @name;"] = SessionData,
     static double Num(string token, P p) =>
         token.StartsWith('@') ? Convert.ToDouble(p.GetValueOrDefault(token[1..])) : double.Parse(token, CultureInfo.InvariantCulture);
 
-    static double D(JsonNode? n) => n == null ? 0 : double.Parse(n.ToJsonString(), CultureInfo.InvariantCulture);
+    static double D(JsonNode? n) => ServerState.Num(n) ?? 0;
 
     /// <summary>A state value as a plain value (string, double, bool or null), read while the Gate is held.</summary>
     static object? V(JsonNode? n) => n?.GetValueKind() switch
