@@ -37,11 +37,16 @@ public class MonitoringTests
         Assert.True((int)status!["samples"]! >= 2);
     }
 
+    /// <summary>The area's pattern rated over the samples, one a second, the last a second ago.</summary>
+    static JsonNode Pattern(string area, string id, params Values[] samples) =>
+        Patterns.EvaluateAll(samples.Select((v, i) => new Sample(Clock.Now - 1000L * (samples.Length - i), v)).ToList(), null, null, null)[area]!
+            .AsArray().First(p => (string?)p!["id"] == id)!;
+
     static string Rate(out JsonNode signals, params (string Key, double Value)[] values)
     {
         var v = new Values();
         foreach (var (k, x) in values) v[k] = x;
-        var c5 = Patterns.EvaluateAll([new Sample(Clock.Now, v)], null, null, null)["cpu"]!.AsArray().First(p => (string?)p!["id"] == "C5")!;
+        var c5 = Pattern("cpu", "C5", v);
         signals = c5["signals"]!;
         return (string)c5["state"]!;
     }
@@ -56,8 +61,7 @@ public class MonitoringTests
         Assert.Equal("unknown", Rate(out var signals, ("w_threadpool", 5)));
         Assert.Null(signals[1]!["value"]);
         // B's first signal: PLE climbing within the window is no drop; falling below half its peak is.
-        bool? PleDropped(params double[] ple) => (bool?)Patterns.EvaluateAll(ple.Select((p, i) => new Sample(Clock.Now - 1000L * (ple.Length - i), new Values { ["ple"] = p })).ToList(),
-            null, null, null)["memory"]!.AsArray().First(p => (string?)p!["id"] == "B")!["signals"]![0]!["value"];
+        bool? PleDropped(params double[] ple) => (bool?)Pattern("memory", "B", [.. ple.Select(p => new Values { ["ple"] = p })])["signals"]![0]!["value"];
         Assert.False(PleDropped(100, 1000));
         Assert.True(PleDropped(1000, 100));
     }
