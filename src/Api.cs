@@ -115,8 +115,8 @@ public static class Api
         // ---- Settings ----
         Post("/api/settings/sampling", (_, b) =>
         {
-            // The interval may come as a JSON number or a string. If it is missing or unparsable,
-            // n stays NaN and the check below rejects it.
+            // The interval may come as a JSON number or a string. If it is missing, n stays NaN; if it
+            // is unparsable, the failed parse leaves 0. The check below rejects both.
             JsonNode? iv = b?["intervalSeconds"];
             double n = double.NaN;
             if (iv is JsonValue jv && !jv.TryGetValue<double>(out n))
