@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace SqlPerfMonitor.Core;
 
 /// <summary>Milliseconds since the Unix epoch (UTC).</summary>

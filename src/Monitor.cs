@@ -1,8 +1,3 @@
-using Microsoft.Data.SqlClient;
-using System.Collections.Concurrent;
-using System.Diagnostics.Tracing;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace SqlPerfMonitor.Core;

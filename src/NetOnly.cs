@@ -1,8 +1,5 @@
 using System.ComponentModel;
-using System.Runtime;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
-using Microsoft.Data.SqlClient;
 using Microsoft.Win32.SafeHandles;
 namespace SqlPerfMonitor.Core;
 

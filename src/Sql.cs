@@ -1,5 +1,4 @@
 using System.Data;
-using System.Runtime;
 using System.Security.Principal;
 
 using Microsoft.Data.SqlClient;
