@@ -59,9 +59,9 @@ public static class Monitor
             History.Add(sample);
             long keepFrom = started - AppConfig.Current.Sampling.HistoryMinutes * 60_000L;
             History.RemoveAll(x => x.t < keepFrom);
-            var top = hostMetrics?.Item2;
-            var static_ = SqlCollector.Sysinfo;
-            var assess = Patterns.EvaluateAll(History, static_, HostCollector.Info, top?["mem"] as JsonArray);
+            var top = hostMetrics?.rest;
+            var sysinfo = SqlCollector.Sysinfo;
+            var assess = Patterns.EvaluateAll(History, sysinfo, HostCollector.Info, top?["mem"] as JsonArray);
             output = new JsonObject
             {
                 ["t"] = sample.t,
@@ -70,7 +70,7 @@ public static class Monitor
                 ["files"] = JsonNode.Parse(Json.Serialize(SqlCollector.Files)),
                 ["assess"] = assess,
                 ["status"] = JsonNode.Parse(Json.Serialize(CollectorStatus())),
-                ["sysinfo"] = JsonNode.Parse(Json.Serialize(static_)),
+                ["sysinfo"] = JsonNode.Parse(Json.Serialize(sysinfo)),
                 ["host"] = HostCollector.Info?.DeepClone(),
             };
             _latest = output;
