@@ -229,7 +229,7 @@ WHERE io_pending = 1;
         // milliseconds.
         double? elapsed = prv == null ? null : (cur.T - prv.T) / 1000.0;
 
-        double? Busy(string obj, string counter, string inst = "")
+        double? Rate(string obj, string counter, string inst = "")
         {
             // Rates need two samples and a positive interval, so the first call after start or
             // Reset always yields null here.
@@ -253,7 +253,7 @@ WHERE io_pending = 1;
         }
         double? BulkInst(string obj, string counter, string inst = "")
             => cur.Counters.TryGetValue($"{obj}|{counter}|{inst}", out var x) && x.Type == PerfCounterBulkCount
-                ? Busy(obj, counter, inst) : Val(obj, counter, inst);
+                ? Rate(obj, counter, inst) : Val(obj, counter, inst);
         // Sums the per-second deltas across every instance of a counter. Instances absent from the
         // previous sample, or that went backwards, are skipped. The result is null if no instance
         // qualified.
@@ -272,16 +272,16 @@ WHERE io_pending = 1;
         var o = new Values();
 
         // --- Buffer pool ---
-        var pageReads = Busy("buffer manager", "page reads/sec");
-        var readAhead = Busy("buffer manager", "readahead pages/sec");
+        var pageReads = Rate("buffer manager", "page reads/sec");
+        var readAhead = Rate("buffer manager", "readahead pages/sec");
         o["ple"] = Val("buffer manager", "page life expectancy");
         // The lowest page life expectancy across NUMA nodes, because one starved node can hide
         // behind a healthy overall average. The value is null when no buffer node rows exist.
         o["ple_node_min"] = cur.Counters.Values
             .Where(x => x.O == "buffer node" && x.C == "page life expectancy")
             .Select(x => (double?)x.V).DefaultIfEmpty(null).Min();
-        o["lazy_writes"] = Busy("buffer manager", "lazy writes/sec");
-        o["free_list_stalls"] = Busy("buffer manager", "free list stalls/sec");
+        o["lazy_writes"] = Rate("buffer manager", "lazy writes/sec");
+        o["free_list_stalls"] = Rate("buffer manager", "free list stalls/sec");
         o["page_reads"] = pageReads;
         o["readahead"] = readAhead;
         // Read-ahead share of page reads, capped at 100 because the two counters are sampled at
@@ -290,8 +290,8 @@ WHERE io_pending = 1;
         // 40.
         o["readahead_pct"] = pageReads is > 0 or < 0 ? Math.Min(100, 100.0 * (readAhead ?? 0) / pageReads!.Value)
             : pageReads == 0 ? 0 : null;
-        o["page_writes"] = Busy("buffer manager", "page writes/sec");
-        o["checkpoint_pages"] = Busy("buffer manager", "checkpoint pages/sec");
+        o["page_writes"] = Rate("buffer manager", "page writes/sec");
+        o["checkpoint_pages"] = Rate("buffer manager", "checkpoint pages/sec");
         o["bchr"] = Pct("buffer manager", "buffer cache hit ratio");
 
         // --- Memory ---
@@ -323,11 +323,11 @@ WHERE io_pending = 1;
 
         // --- Plan cache / compilations ---
         var cachePages = Val("plan cache", "cache pages", "sql plans");
-        var batchReq = Busy("sql statistics", "batch requests/sec");
-        var compiles = Busy("sql statistics", "sql compilations/sec");
-        var recompiles = Busy("sql statistics", "sql re-compilations/sec");
-        var fullScans = Busy("access methods", "full scans/sec");
-        var indexSearches = Busy("access methods", "index searches/sec");
+        var batchReq = Rate("sql statistics", "batch requests/sec");
+        var compiles = Rate("sql statistics", "sql compilations/sec");
+        var recompiles = Rate("sql statistics", "sql re-compilations/sec");
+        var fullScans = Rate("access methods", "full scans/sec");
+        var indexSearches = Rate("access methods", "index searches/sec");
         // Plan cache pages are counted in 8 KB pages, so 8.0 / 1024 converts them to MB. Example:
         // 12800 pages * 8 / 1024 = 100 MB.
         o["plan_cache_mb"] = cachePages == null ? null : cachePages * 8.0 / 1024.0; // 8 KB pages
@@ -339,8 +339,8 @@ WHERE io_pending = 1;
         // 500 batch requests per second gives 10.
         o["compile_pct"] = batchReq is > 0 or < 0 ? 100.0 * (compiles ?? 0) / batchReq.Value : batchReq == 0 ? 0 : null;
         o["recompile_pct"] = compiles is > 0 or < 0 ? 100.0 * (recompiles ?? 0) / compiles.Value : compiles == 0 ? 0 : null;
-        o["workfiles"] = Busy("access methods", "workfiles created/sec");
-        o["worktables"] = Busy("access methods", "worktables created/sec");
+        o["workfiles"] = Rate("access methods", "workfiles created/sec");
+        o["worktables"] = Rate("access methods", "worktables created/sec");
         o["full_scans"] = fullScans;
         o["index_searches"] = indexSearches;
         o["full_scan_ratio"] = indexSearches is > 0 or < 0 ? 100.0 * (fullScans ?? 0) / indexSearches.Value
@@ -362,11 +362,11 @@ WHERE io_pending = 1;
         o["w_io_completion"] = WaitRate(prv, cur, elapsed, "IO_COMPLETION", "ASYNC_IO_COMPLETION");
         o["avg_pageiolatch_ms"] = WaitAvgMs(prv, cur, "PAGEIOLATCH_SH", "PAGEIOLATCH_EX", "PAGEIOLATCH_UP");
         o["avg_writelog_ms"] = WaitAvgMs(prv, cur, "WRITELOG");
-        o["log_flushes"] = Busy("databases", "log flushes/sec", "_total");
+        o["log_flushes"] = Rate("databases", "log flushes/sec", "_total");
         // Bytes per second are divided by 1048576 to give MB per second.
-        o["log_flush_mbs"] = Busy("databases", "log bytes flushed/sec", "_total") is { } lb ? lb / 1048576.0 : null;
+        o["log_flush_mbs"] = Rate("databases", "log bytes flushed/sec", "_total") is { } lb ? lb / 1048576.0 : null;
         o["log_flush_wait_ms"] = BulkInst("databases", "log flush wait time", "_total");
-        o["log_flush_waits"] = Busy("databases", "log flush waits/sec", "_total");
+        o["log_flush_waits"] = Rate("databases", "log flush waits/sec", "_total");
 
         // signal-wait share (SOS scheduler contention)
         if (prv != null)
