@@ -124,7 +124,7 @@ WHERE io_pending = 1;
 ";
 
     private sealed record Counter(double V, string O, string C, string I, long Type);
-    private sealed record Raw(long T, Dictionary<string, Counter> Counters, Dictionary<string, (double, double, double)> Waits, (double, double) WaitTot, Dictionary<string, Row> Files);
+    private sealed record Raw(long T, Dictionary<string, Counter> Counters, Dictionary<string, (double WaitMs, double SignalMs, double Tasks)> Waits, (double WaitMs, double SignalMs) WaitTot, Dictionary<string, Row> Files);
 
     private static Raw? _prev;
     private static Row? _sysinfo;
@@ -371,8 +371,8 @@ WHERE io_pending = 1;
         // signal-wait share (SOS scheduler contention)
         if (prv != null)
         {
-            var dw = cur.WaitTot.Item1 - prv.WaitTot.Item1;
-            var ds = cur.WaitTot.Item2 - prv.WaitTot.Item2;
+            var dw = cur.WaitTot.WaitMs - prv.WaitTot.WaitMs;
+            var ds = cur.WaitTot.SignalMs - prv.WaitTot.SignalMs;
             // The share of non-benign wait time that was spent waiting for a CPU after the
             // resource arrived. Example: 200 ms of signal wait out of 1000 ms of wait gives 20. A
             // zero wait delta gives 0, and a negative delta (a counter reset) gives null.
@@ -493,8 +493,8 @@ WHERE io_pending = 1;
         if (prv == null || elapsed is null or <= 0) return null;
         double tot = 0;
         foreach (var t in types)
-            if (cur.Waits.TryGetValue(t, out var a) && prv.Waits.TryGetValue(t, out var p) && a.Item1 >= p.Item1)
-                tot += a.Item1 - p.Item1;
+            if (cur.Waits.TryGetValue(t, out var a) && prv.Waits.TryGetValue(t, out var p) && a.WaitMs >= p.WaitMs)
+                tot += a.WaitMs - p.WaitMs;
         return tot / elapsed.Value;
     }
 
@@ -507,8 +507,8 @@ WHERE io_pending = 1;
         if (prv == null) return null;
         double d = 0, n = 0;
         foreach (var t in types)
-            if (cur.Waits.TryGetValue(t, out var a) && prv.Waits.TryGetValue(t, out var p) && a.Item1 >= p.Item1 && a.Item3 >= p.Item3)
-            { d += a.Item1 - p.Item1; n += a.Item3 - p.Item3; }
+            if (cur.Waits.TryGetValue(t, out var a) && prv.Waits.TryGetValue(t, out var p) && a.WaitMs >= p.WaitMs && a.Tasks >= p.Tasks)
+            { d += a.WaitMs - p.WaitMs; n += a.Tasks - p.Tasks; }
         return n > 0 ? d / n : 0;
     }
 
