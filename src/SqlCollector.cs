@@ -382,9 +382,9 @@ WHERE io_pending = 1;
         // --- Per-file IO stalls & latency, split data / log, split user / tempdb ---
         if (prv != null && elapsed.HasValue && elapsed.Value > 0)
         {
-            double dd = 0, ddr = 0, ddw = 0, dds = 0, dlr = 0, dls = 0;            // SQL-wide data / log
-            double ddrN = 0, ddwN = 0, ddrMs = 0, ddwMs = 0;                       // tempdb-only
-            double tR = 0, tW = 0, tBytes = 0;
+            double dataReads = 0, dataReadStallMs = 0, dataWrites = 0, dataWriteStallMs = 0, logWrites = 0, logWriteStallMs = 0; // SQL-wide data / log
+            double tempdbReads = 0, tempdbWrites = 0, tempdbReadStallMs = 0, tempdbWriteStallMs = 0; // tempdb-only
+            double bytesRead = 0, bytesWritten = 0, tempdbBytes = 0;
             var files = new List<Dictionary<string, object?>>();
             foreach (var (key, fr) in cur.Files)
             {
@@ -394,41 +394,41 @@ WHERE io_pending = 1;
                 // Each delta is clamped at zero, so a reset counter cannot produce negative IO or
                 // stall time.
                 double R(string k) => Math.Max(0, (fr.Num(k) ?? 0) - (p.Num(k) ?? 0));
-                var nr = R("num_of_reads"); var nw = R("num_of_writes");
-                var srm = R("io_stall_read_ms"); var swm = R("io_stall_write_ms");
-                var nb = R("num_of_bytes_read"); var bw = R("num_of_bytes_written");
+                var reads = R("num_of_reads"); var writes = R("num_of_writes");
+                var readStallMs = R("io_stall_read_ms"); var writeStallMs = R("io_stall_write_ms");
+                var fileBytesRead = R("num_of_bytes_read"); var fileBytesWritten = R("num_of_bytes_written");
                 // In sys.master_files, type 1 marks a log file. database_id 2 is tempdb.
                 var isLog = (fr.Num("file_type") ?? -1) == 1;
                 var isTempdb = (fr.Num("database_id") ?? -1) == 2;
                 // For log files, latency comes from writes only, because reads on the log are not
                 // part of its write cost.
-                if (isLog) { dlr += nw; dls += swm; }
-                else { dd += nr; ddr += srm; ddw += nw; dds += swm; if (isTempdb) { ddrN += nr; ddrMs += srm; ddwN += nw; ddwMs += swm; } }
-                if (isTempdb) tBytes += nb + bw;
-                tR += nb; tW += bw;
-                if (nr + nw > 0) files.Add(new Dictionary<string, object?>
+                if (isLog) { logWrites += writes; logWriteStallMs += writeStallMs; }
+                else { dataReads += reads; dataReadStallMs += readStallMs; dataWrites += writes; dataWriteStallMs += writeStallMs; if (isTempdb) { tempdbReads += reads; tempdbReadStallMs += readStallMs; tempdbWrites += writes; tempdbWriteStallMs += writeStallMs; } }
+                if (isTempdb) tempdbBytes += fileBytesRead + fileBytesWritten;
+                bytesRead += fileBytesRead; bytesWritten += fileBytesWritten;
+                if (reads + writes > 0) files.Add(new Dictionary<string, object?>
                 {
                     ["db"] = fr.Str("db"), ["file"] = fr.Str("file_name"),
                     ["type"] = isLog ? "LOG" : "ROWS", ["path"] = fr.Str("physical_name"),
-                    ["reads"] = nr / elapsed.Value, ["writes"] = nw / elapsed.Value,
-                    ["readMBs"] = nb / elapsed.Value / 1048576.0, ["writeMBs"] = bw / elapsed.Value / 1048576.0,
-                    ["readMs"] = nr > 0 ? srm / nr : null, ["writeMs"] = nw > 0 ? swm / nw : null,
-                    ["stallMs"] = srm + swm,
+                    ["reads"] = reads / elapsed.Value, ["writes"] = writes / elapsed.Value,
+                    ["readMBs"] = fileBytesRead / elapsed.Value / 1048576.0, ["writeMBs"] = fileBytesWritten / elapsed.Value / 1048576.0,
+                    ["readMs"] = reads > 0 ? readStallMs / reads : null, ["writeMs"] = writes > 0 ? writeStallMs / writes : null,
+                    ["stallMs"] = readStallMs + writeStallMs,
                 });
             }
             // Latency is stall milliseconds per IO. Example: 500 ms of read stall over 100 reads
             // gives 5 ms. When there is no IO, the result is 0 rather than null.
-            o["data_read_latency"] = dd > 0 ? ddr / dd : 0.0; o["data_write_latency"] = ddw > 0 ? dds / ddw : 0.0;
-            o["log_write_latency"] = dlr > 0 ? dls / dlr : 0.0;
-            o["tempdb_read_latency"] = ddrN > 0 ? ddrMs / ddrN : 0.0;
-            o["tempdb_write_latency"] = ddwN > 0 ? ddwMs / ddwN : 0.0;
+            o["data_read_latency"] = dataReads > 0 ? dataReadStallMs / dataReads : 0.0; o["data_write_latency"] = dataWrites > 0 ? dataWriteStallMs / dataWrites : 0.0;
+            o["log_write_latency"] = logWrites > 0 ? logWriteStallMs / logWrites : 0.0;
+            o["tempdb_read_latency"] = tempdbReads > 0 ? tempdbReadStallMs / tempdbReads : 0.0;
+            o["tempdb_write_latency"] = tempdbWrites > 0 ? tempdbWriteStallMs / tempdbWrites : 0.0;
             // per-second rates, summed over all files in this interval
-            o["sql_data_reads"] = dd / elapsed.Value; o["sql_data_writes"] = ddw / elapsed.Value;
-            o["sql_log_writes"] = dlr / elapsed.Value;
-            o["sql_read_mbs"] = tR / elapsed.Value / 1048576.0; o["sql_write_mbs"] = tW / elapsed.Value / 1048576.0;
+            o["sql_data_reads"] = dataReads / elapsed.Value; o["sql_data_writes"] = dataWrites / elapsed.Value;
+            o["sql_log_writes"] = logWrites / elapsed.Value;
+            o["sql_read_mbs"] = bytesRead / elapsed.Value / 1048576.0; o["sql_write_mbs"] = bytesWritten / elapsed.Value / 1048576.0;
             // The tempdb share of all bytes moved, as a percentage. Example: 30 MB of tempdb
             // traffic out of 120 MB in total gives 25.
-            o["tempdb_io_share_pct"] = tR + tW > 0 ? 100.0 * tBytes / (tR + tW) : 0;
+            o["tempdb_io_share_pct"] = bytesRead + bytesWritten > 0 ? 100.0 * tempdbBytes / (bytesRead + bytesWritten) : 0;
             // top 25 by stall time, ties broken by IO count (catches busy-but-fast)
             _files = files.OrderByDescending(x => (double)x["stallMs"]!).ThenByDescending(x => (double)x["reads"]! + (double)x["writes"]!).Take(25).ToList();
         }
