@@ -31,7 +31,7 @@ public static class Sql
                 ? $"{c.Server},{(c.Port > 0 ? c.Port : 1433)}"
                 : $"{c.Server}\\{c.InstanceName}",
             // requested database, else the configured one, else master
-            InitialCatalog = string.IsNullOrEmpty(database) ? (string.IsNullOrEmpty(c.Database) ? "master" : c.Database)! : database!,
+            InitialCatalog = string.IsNullOrEmpty(database) ? (string.IsNullOrEmpty(c.Database) ? "master" : c.Database) : database,
             Encrypt = c.Encrypt ? SqlConnectionEncryptOption.Mandatory : SqlConnectionEncryptOption.Optional,
             TrustServerCertificate = c.TrustServerCertificate,
             ApplicationName = "sql-perf-monitor",

@@ -288,7 +288,7 @@ WHERE io_pending = 1;
         // the same moment but can drift apart. Zero page reads gives 0 rather than a division, and
         // a missing previous sample gives null. Example: 400 read-ahead out of 1000 page reads is
         // 40.
-        o["readahead_pct"] = pageReads is > 0 or < 0 ? Math.Min(100, 100.0 * (readAhead ?? 0) / pageReads!.Value)
+        o["readahead_pct"] = pageReads is > 0 or < 0 ? Math.Min(100, 100.0 * (readAhead ?? 0) / pageReads.Value)
             : pageReads == 0 ? 0 : null;
         o["page_writes"] = Rate("buffer manager", "page writes/sec");
         o["checkpoint_pages"] = Rate("buffer manager", "checkpoint pages/sec");
@@ -313,9 +313,9 @@ WHERE io_pending = 1;
         o["reserved_mb"] = Kb2Mb(Val("memory manager", "reserved server memory (kb)"));
         o["lock_mem_mb"] = Kb2Mb(Val("memory manager", "lock memory (kb)"));
         o["optimizer_mem_mb"] = Kb2Mb(Val("memory manager", "optimizer memory (kb)"));
-        o["stolen_pct"] = totalMem is > 0 or < 0 ? 100.0 * stolen! / totalMem : null;
-        o["ws_grant_pct"] = maxWs is > 0 or < 0 ? 100.0 * grantedWs! / maxWs : null;
-        o["total_vs_target_pct"] = targetMem is > 0 or < 0 ? 100.0 * totalMem! / targetMem : null;
+        o["stolen_pct"] = totalMem is > 0 or < 0 ? 100.0 * stolen / totalMem : null;
+        o["ws_grant_pct"] = maxWs is > 0 or < 0 ? 100.0 * grantedWs / maxWs : null;
+        o["total_vs_target_pct"] = targetMem is > 0 or < 0 ? 100.0 * totalMem / targetMem : null;
         // Scales the page life expectancy threshold with the cache size, at 300 seconds per 4 GB
         // of database cache and never below 300. Example: 16384 MB of cache is 16 GB, which gives
         // 300 * 4 = 1200 seconds.
