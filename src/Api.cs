@@ -213,16 +213,16 @@ public static class Api
 
         Post("/api/traces/stop-all", async (_, b) =>
         {
-            // The flag is true only when the key is an explicit false. A missing key or a
+            // A kind is excluded only when its key is an explicit false. A missing key or a
             // non-boolean leaves that kind included, so an empty body stops everything.
-            bool flag(string k) => b?[k] is JsonValue v && v.TryGetValue<bool>(out var f) && !f;
+            bool excluded(string k) => b?[k] is JsonValue v && v.TryGetValue<bool>(out var f) && !f;
             var results = new List<JsonObject>();
-            if (!flag("xe") || !flag("sqlTrace"))
+            if (!excluded("xe") || !excluded("sqlTrace"))
             {
                 // A failure in one kind becomes one error row, and the other kind still runs.
                 try
                 {
-                    results.AddRange(await Xe.StopAll(!flag("xe"), !flag("sqlTrace")));
+                    results.AddRange(await Xe.StopAll(!excluded("xe"), !excluded("sqlTrace")));
                 }
                 catch (Exception e)
                 {
@@ -232,7 +232,7 @@ public static class Api
                     });
                 }
             }
-            if (!flag("logman"))
+            if (!excluded("logman"))
             {
                 try { results.AddRange(await Logman.StopAll()); }
                 catch (Exception e)
