@@ -122,7 +122,7 @@ public static class Docs
         // starting "1.", "4.", "5.".
         Chapter? First(string re, RegexOptions o = RegexOptions.None)
             => chapters.FirstOrDefault(c => Regex.IsMatch(c.Title, re, o));
-        JsonObject? Ob(Chapter? c) => c == null ? null : new JsonObject {
+        JsonObject? ChapterJson(Chapter? c) => c == null ? null : new JsonObject {
             ["title"] = Regex.Replace(c.Title, @"^\d+\.\s*", ""),
             ["html"]  = Md(Full(c)) };
 
@@ -145,10 +145,10 @@ public static class Docs
         return new Parsed(
             secs.FirstOrDefault(s => s.Level == 1 && s.Title.Length > 0)?.Title ?? "",
             tables, patterns, decision,
-            Ob(First(@"^1\.")),
-            Ob(First(@"^4\.")),
-            Ob(First(@"^5\.")),
-            Ob(First(@"collect", RegexOptions.IgnoreCase)));
+            ChapterJson(First(@"^1\.")),
+            ChapterJson(First(@"^4\.")),
+            ChapterJson(First(@"^5\.")),
+            ChapterJson(First(@"collect", RegexOptions.IgnoreCase)));
     }
 
     /// <summary>
