@@ -152,8 +152,8 @@ public static class Patterns
 	{
 		// A host total of zero is treated as absent so it cannot turn every "% of RAM" comparison
 		// into a false signal.
-		double? hostTotal = (host?["totalMemoryMB"] as JsonValue)?.TryGetValue<double>(out var host_v) == true && host_v != 0
-			? host_v : null;
+		double? hostTotal = (host?["totalMemoryMB"] as JsonValue)?.TryGetValue<double>(out var hostV) == true && hostV != 0
+			? hostV : null;
 		double? sysPhysical = SysNum(sys, "physical_memory_mb");
 		// Sources are tried in order host, server configuration, sampled OS total; a zero value is
 		// skipped so the next source can be used.
